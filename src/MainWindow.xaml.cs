@@ -69,12 +69,14 @@ namespace ConfigUtility {
             if (usb == null) {
                 try {
                     // The USB object is created on the first tick rather than in the constructor.
-                    // If creation throws, usb stays null, the tick returns, and the next tick
-                    // tries again.
+                    // If creation throws, usb stays null, the timer pauses while the message is
+                    // shown, the tick returns, and the next tick tries again.
                     usb = new USBProtocolAccess();
                 }
                 catch (Exception err) {
+                    usbProtocolTimer.Stop();
                     System.Windows.MessageBox.Show("Exception while initialising USB Protocol::" + err.Message);
+                    usbProtocolTimer.Start();
                     return;
                 }
             }
@@ -253,8 +255,8 @@ namespace ConfigUtility {
         /// </summary>
         /// <returns>true if valid, false otherwise</returns>
         private bool IsValidInput() {
-            // Only whether each of the eight cost boxes parses matters; the parsed value is
-            // discarded. The discount boxes are not checked here.
+            // Only whether each of the eight cost boxes and the two discount boxes parses
+            // matters; the parsed value is discarded.
             int value=-1;
             bool ret =  int.TryParse(txtBxPin1.Text,out value) &&
                         int.TryParse(txtBxPin2.Text, out value) &&
@@ -263,7 +265,9 @@ namespace ConfigUtility {
                         int.TryParse(txtBxPin5.Text, out value) &&
                         int.TryParse(txtBxPin6.Text, out value) &&
                         int.TryParse(txtBxPin7.Text, out value) &&
-                        int.TryParse(txtBxPin8.Text, out value) ;
+                        int.TryParse(txtBxPin8.Text, out value) &&
+                        int.TryParse(txtBxDiscountPin1.Text, out value) &&
+                        int.TryParse(txtBxDiscountPin2.Text, out value) ;
 
              return ret;           
         }
