@@ -136,8 +136,7 @@ namespace ConfigUtility {
                // A change is either a table update from the device or the confirmation of a write.
                // Only the write confirmation calls ClearChanges here.
                if(usb.IsChangeCostTableUpdate()){
-                  int[] costDiscountTable = usb.GetChanges();
-                  UpdateFormValues(costDiscountTable);
+                  UpdateFormValues(usb.GetChanges());
                }
                else if (usb.IsChangeCostTableWrite()) {
                    txtLog.Text += "Values Successfully Written\n";
@@ -258,7 +257,7 @@ namespace ConfigUtility {
             // Only whether each of the eight cost boxes and the two discount boxes parses
             // matters; the parsed value is discarded.
             int value=-1;
-            bool ret =  int.TryParse(txtBxPin1.Text,out value) &&
+            return int.TryParse(txtBxPin1.Text,out value) &&
                         int.TryParse(txtBxPin2.Text, out value) &&
                         int.TryParse(txtBxPin3.Text, out value) &&
                         int.TryParse(txtBxPin4.Text, out value) &&
@@ -268,19 +267,15 @@ namespace ConfigUtility {
                         int.TryParse(txtBxPin8.Text, out value) &&
                         int.TryParse(txtBxDiscountPin1.Text, out value) &&
                         int.TryParse(txtBxDiscountPin2.Text, out value) ;
-
-             return ret;           
         }
 
         private void btnWrite_Click(object sender, RoutedEventArgs e) {
             if (IsValidInput()) {
 
                 System.Console.WriteLine("Attempting to write to the usb device");
-                int[] array = GetCostValuesFromForm();
-                int[] da = GetDiscountValuesFromForm();
                 // usb is non-null here, because the buttons are enabled only after a tick has
                 // created it and completed a read.
-                usb.WriteTables(array,da);
+                usb.WriteTables(GetCostValuesFromForm(), GetDiscountValuesFromForm());
 
             }
             else {
